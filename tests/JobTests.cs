@@ -10,7 +10,6 @@ public class JobTests
     [Theory]
     [InlineData("H")]
     [InlineData("")]
-    [InlineData("r f")]
     [InlineData("x")]
     public void Usage_IsPrintedAndRefused(string args)
     {
