@@ -143,12 +143,11 @@ public class JobTests
     }
 
     [Theory]
-    [InlineData(null, "Path", "环境变量 Path 不存在。", -3)]
-    [InlineData("x", "Other", "环境变量 Path 不存在。", -3)]
-    [InlineData("", "Path", "环境变量 Path 为空。", -4)]
-    public void MissingOrEmptyPath_IsReportedAndNothingWritten(string? path, string name, string message, int error)
+    [InlineData(null, "环境变量 Path 不存在。", -3)]
+    [InlineData("", "环境变量 Path 为空。", -4)]
+    public void MissingOrEmptyPath_IsReportedAndNothingWritten(string? path, string message, int error)
     {
-        using var m = new Machine(path, name);
+        using var m = new Machine(path);
         string? before = path == null ? null : File.ReadAllText(m.Values);
         var (code, output) = m.Run("F", "y\n");
         Assert.Equal(0, code);

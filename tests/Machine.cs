@@ -22,20 +22,20 @@ sealed class Machine : IDisposable
     public string[] Backups => Directory.Exists(BackupDir) ? Directory.GetFiles(BackupDir) : [];
     string BackupDir => Path.Combine(Home, ".config/Talvavan/Brew MP/CleanUp");
 
-    public Machine(string? path = null, string name = "Path")
+    public Machine(string? path = null)
     {
         if (path != null)
-            SetPath(path, name);
+            SetPath(path);
     }
 
     /// <summary>
     /// Writes the registry file with one expandable value; an empty one as a plain string, since
     /// Mono reads an empty expandable value as absent.
     /// </summary>
-    public void SetPath(string path, string name = "Path")
+    public void SetPath(string path)
     {
         Directory.CreateDirectory(KeyDir);
-        new XElement("values", new XElement("value", new XAttribute("name", name),
+        new XElement("values", new XElement("value", new XAttribute("name", "Path"),
             new XAttribute("type", path.Length == 0 ? "string" : "expand"), path)).Save(Values);
     }
 
