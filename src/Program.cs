@@ -117,11 +117,10 @@ namespace CleanUp
                     string newFilePath = Path.Combine(baseDirPath, newFileName);
                     // An existing manifest.xml in the toolset folder is overwritten.
                     File.Copy(oldFilePath, newFilePath, true);
+                    // The misplaced file is deleted only once it has been copied.
+                    File.Delete(oldFilePath);
                 }
 
-                // The misplaced file is deleted even when the target toolset folder is missing and
-                // no copy was made.
-                File.Delete(oldFilePath);
                 fileExists = true;
             }   // Error - no manifest file to move.
             else
@@ -169,7 +168,8 @@ namespace CleanUp
             {
                 // GetValue returns null when the value is absent. The resulting
                 // NullReferenceException is reported as return code -3.
-                oldPathEnv = theKey.GetValue(pathEnvName).ToString();
+                oldPathEnv = theKey.GetValue(pathEnvName, null,
+                             RegistryValueOptions.DoNotExpandEnvironmentNames).ToString();
             }
             catch (NullReferenceException e)
             {                

@@ -94,12 +94,12 @@ public class JobTests
     [Fact]
     public void Silent_WritesWithoutOutputOnlyWhenPathsDiffer()
     {
-        using var dirty = new Machine(@"C:\Windows;;\tmp\x\bin");
-        var (code, output) = dirty.Run("S");
+        using var dirty = new Machine(@"C:\Windows;;%BREWMP_TOOLSETS_ALL%\bin");
+        var (code, output) = dirty.Run("S", toolsets: "/opt/toolsets");
         Assert.Equal(0, code);
         Assert.Empty(output);
-        Assert.Equal(Clean, dirty.RegistryPath);
-        Assert.Equal(@"C:\Windows;;\tmp\x\bin", File.ReadAllText(Assert.Single(dirty.Backups)));
+        Assert.Equal(@"C:\Windows;%BREWMP_TOOLSETS_ALL%\bin", dirty.RegistryPath);
+        Assert.Equal(@"C:\Windows;;%BREWMP_TOOLSETS_ALL%\bin", File.ReadAllText(Assert.Single(dirty.Backups)));
 
         using var clean = new Machine(Clean);
         string before = File.ReadAllText(clean.Values);
@@ -128,15 +128,16 @@ public class JobTests
     }
 
     [Fact]
-    public void Repair1073_WithoutToolsetFolder_DeletesOnly_AndWithoutFile_PrintsUsage()
+    public void Repair1073_WithoutToolsetFolder_KeepsFile_AndWithoutFile_PrintsUsage()
     {
         using var m = new Machine();
         File.WriteAllText(Path.Combine(m.WorkDir, Manifest), "new");
         var (code, output) = m.Run("1073", toolsets: Path.Combine(m.Root, "toolsets"));
         Assert.Equal(0, code);
-        Assert.False(File.Exists(Path.Combine(m.WorkDir, Manifest)));
+        Assert.Equal("new", File.ReadAllText(Path.Combine(m.WorkDir, Manifest)));
         Assert.False(Directory.Exists(Path.Combine(m.Root, "toolsets")));
 
+        File.Delete(Path.Combine(m.WorkDir, Manifest));
         (code, output) = m.Run("1073", toolsets: Path.Combine(m.Root, "toolsets"));
         Assert.Equal(0, code);
         Assert.Contains("命令行选项:", output);
