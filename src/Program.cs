@@ -497,7 +497,7 @@ namespace CleanUp
 
             string pathFileName = userDir + "\\" + backupFileName; 
             // StreamWriter replaces an existing file of the same name.
-            TextWriter outfile = (TextWriter) new StreamWriter(pathFileName);
+            TextWriter outfile = new StreamWriter(pathFileName);
            
             outfile.Write(oldEnv);
             outfile.Close();
