@@ -440,8 +440,7 @@ namespace CleanUp
 
         static string BackupEnvName(string env)
         {
-            DateTime now = new DateTime();
-            now = DateTime.Now;
+            DateTime now = DateTime.Now;
 
             string month;
             string day;
