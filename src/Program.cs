@@ -27,9 +27,9 @@ namespace CleanUp
         static string ans;
         static string newPathEnv = "";
         static string oldPathEnv = "";
+        // Verbose indicates full console output.
         static bool verbose           = false;
 
-        // Verbose indicates full console output.
         static bool pathsAreIdentical = false; // paths are identical
         static string pathEnvName     = "";
 
